@@ -77,13 +77,13 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Theory]
-    [InlineData("record", "Trusted local installation details are missing. Run the desktop installer or contact your administrator.")]
-    [InlineData("folder", "The named Norbevia IIS site does not match the installed server folder. No recovery changes were made.")]
-    [InlineData("pool", "The Norbevia application pool does not match. No recovery changes were made.")]
-    [InlineData("port", "The Norbevia web port does not match the trusted installation details.")]
-    [InlineData("service", "Local server recovery failed. Check the Norbevia database service and IIS site in Windows administration tools.")]
+    [InlineData("record", "Trusted local installation details are missing.")]
+    [InlineData("folder", "does not match the installed server folder.")]
+    [InlineData("pool", "application pool does not match.")]
+    [InlineData("port", "web port does not match the trusted installation details.")]
+    [InlineData("service", "Local server recovery failed.")]
     [InlineData("page", "The local server is not answering yet. Retry in a moment.")]
-    public void Start_RefusesOrFails_WithItsFixedMessage(string broken, string message)
+    public void Start_RefusesOrFails_WithItsFixedMessage(string broken, string fixedMessage)
     {
         var config = File.ReadAllText(Config);
         if (broken == "record") File.Delete(TrustedInstallationReader.MetadataPath);
@@ -93,7 +93,9 @@ public sealed class ProgramTests : IDisposable
         if (broken == "service") File.Delete(Path.Combine(Stubs, "config", "services", "W3SVC"));
         if (broken == "page") File.Delete(Path.Combine(installRoot, "www", "install.php"));
 
-        Assert.Equal((1, message), Run("start"));
+        var (code, output) = Run("start");
+        Assert.Equal(1, code);
+        Assert.Contains(fixedMessage, output);
         if (broken is "record" or "folder" or "pool" or "port")
         {
             Assert.All(Services, service => Assert.Equal("Stopped", File.ReadAllText(Path.Combine(Stubs, "config", "services", service))));

@@ -1,13 +1,8 @@
 /*
- * The installation record that the desktop installer writes, and the probe that asks the local
- * site whether it answers. A probe's result carries a fixed message, never exception detail.
+ * The probe that asks the local site whether it answers. Its result carries a fixed message, never
+ * exception detail.
  */
 namespace PelviFen.Desktop.Core;
-
-/// <summary>
-/// Read from installation.json by System.Text.Json under these property names.
-/// </summary>
-public sealed record MachineInstallation(int SchemaVersion, string InstallRoot, int WebPort);
 
 public enum HealthStatus { Ready, Unavailable }
 
