@@ -23,11 +23,12 @@ public sealed class ProgramTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(TrustedInstallationReader.MetadataPath)!);
         File.WriteAllText(TrustedInstallationReader.MetadataPath, $$"""{"SchemaVersion":1,"InstallRoot":"{{installRoot}}","WebPort":{{port}}}""");
         Directory.CreateDirectory(Path.Combine(Stubs, "config", "services"));
-        foreach (var service in Services) File.WriteAllText(Path.Combine(Stubs, "config", "services", service), "Stopped");
+        foreach (var service in Services) File.WriteAllText(ServiceFile(service), "Stopped");
         File.WriteAllLines(Config, [$"vdir PelviFenCMS/ physicalPath {installRoot}/www", "app PelviFenCMS/ applicationPool PelviFenCMSPool", $"site PelviFenCMS bindings http/127.0.0.1:{port}:", "site PelviFenCMS state Stopped", "apppool PelviFenCMSPool state Stopped"]);
     }
 
     private static string[] Services => ["PelviFenMariaDB", "WAS", "W3SVC"];
+    private static string ServiceFile(string service) => Path.Combine(Stubs, "config", "services", service);
 
     public void Dispose()
     {
@@ -63,7 +64,7 @@ public sealed class ProgramTests : IDisposable
     public void Start_BringsUpEverythingStopped()
     {
         Assert.Equal((0, "The local server is ready."), Run("start"));
-        Assert.All(Services, service => Assert.Equal("Running", File.ReadAllText(Path.Combine(Stubs, "config", "services", service))));
+        Assert.All(Services, service => Assert.Equal("Running", File.ReadAllText(ServiceFile(service))));
         Assert.Equal(("Started", "Started"), (State("site"), State("apppool")));
     }
 
@@ -90,7 +91,7 @@ public sealed class ProgramTests : IDisposable
         if (broken == "folder") File.WriteAllText(Config, config.Replace("/www", "/other"));
         if (broken == "pool") File.WriteAllText(Config, config.Replace("applicationPool PelviFenCMSPool", "applicationPool DefaultAppPool"));
         if (broken == "port") File.WriteAllText(Config, config.Replace($":{port}:", $":{port + 1}:"));
-        if (broken == "service") File.Delete(Path.Combine(Stubs, "config", "services", "W3SVC"));
+        if (broken == "service") File.Delete(ServiceFile("W3SVC"));
         if (broken == "page") File.Delete(Path.Combine(installRoot, "www", "install.php"));
 
         var (code, output) = Run("start");
@@ -98,7 +99,7 @@ public sealed class ProgramTests : IDisposable
         Assert.Contains(fixedMessage, output);
         if (broken is "record" or "folder" or "pool" or "port")
         {
-            Assert.All(Services, service => Assert.Equal("Stopped", File.ReadAllText(Path.Combine(Stubs, "config", "services", service))));
+            Assert.All(Services, service => Assert.Equal("Stopped", File.ReadAllText(ServiceFile(service))));
             Assert.Equal(("Stopped", "Stopped"), (State("site"), State("apppool")));
         }
     }
