@@ -31,9 +31,9 @@ public static class TrustedInstallationReader
             // The port must be 1024 to 65535, and InstallRoot must be absolute and contain a www
             // folder.
             if (value?.SchemaVersion != 1 || value.WebPort is < 1024 or > 65535 || string.IsNullOrWhiteSpace(value.InstallRoot) || !Path.IsPathFullyQualified(value.InstallRoot) || !Directory.Exists(Path.Combine(value.InstallRoot, "www"))) return null;
-            // Normalized without a trailing separator so RunAsync can append "www" and compare
-            // paths.
-            return value with { InstallRoot = Path.GetFullPath(value.InstallRoot).TrimEnd(Path.DirectorySeparatorChar) };
+            // Normalized without a trailing separator, except on a drive root, so RunAsync can append
+            // "www" and compare paths.
+            return value with { InstallRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(value.InstallRoot)) };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or System.Security.SecurityException) { return null; }
     }
