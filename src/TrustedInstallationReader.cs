@@ -42,7 +42,7 @@ public static class TrustedInstallationReader
         var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
         var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
         // The owner must be Administrators or SYSTEM.
-        if (administrators.Equals(security.GetOwner(typeof(SecurityIdentifier))) is false && system.Equals(security.GetOwner(typeof(SecurityIdentifier))) is false) return false;
+        if (!administrators.Equals(security.GetOwner(typeof(SecurityIdentifier))) && !system.Equals(security.GetOwner(typeof(SecurityIdentifier)))) return false;
         FileSystemRights unsafeRights = FileSystemRights.CreateFiles | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
         // Inherited rules count too. A rule fails only if it allows one of the rights above to an
         // identity other than Administrators or SYSTEM, so deny rules and read-only grants pass.
